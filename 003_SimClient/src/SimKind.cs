@@ -1,0 +1,3 @@
+namespace SimClient;
+
+public enum SimKind { None, Msfs, XPlane, Demo }
