@@ -290,7 +290,7 @@ public sealed class FeedEngine : IDisposable
         var peers = _discovery?.ActivePeers().Select(p => p.ToString()).ToList()
                     ?? new List<string>();
         Updated?.Invoke(new FeedSnapshot(
-            Source: _activeKind,
+            Sim: _activeKind,
             SourceConnected: _source?.IsConnected ?? false,
             HaveState: haveState,
             State: state,
@@ -300,7 +300,7 @@ public sealed class FeedEngine : IDisposable
             DatagramsSent: _sender?.DatagramsSent ?? 0,
             SendFailures: _sender?.SendFailures ?? 0,
             Status: _status,
-            Error: _startError ?? _source?.LastError));
+            Detail: _startError ?? _source?.LastError));
     }
 
     public void Dispose() => Stop();
