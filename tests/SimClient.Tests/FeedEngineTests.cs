@@ -48,14 +48,15 @@ public class FeedEngineTests
         engine.Updated += snaps.Enqueue;
         engine.Start();
 
-        var msfs = Wait.For(() => snaps.FirstOrDefault(s => s.Detail != null));
-        Assert.Equal(SimKind.Msfs, msfs.Sim);
+        FeedSnapshot? msfs = null, demo = null;
+        Wait.Until(() => (msfs = snaps.FirstOrDefault(s => s.Detail != null)) != null);
+        Assert.Equal(SimKind.Msfs, msfs!.Sim);
         Assert.Contains("needs Windows", msfs.Detail);
         Assert.False(msfs.HaveState);
 
         engine.Settings = new FeedSettings { ManualSource = SimKind.Demo };
-        var demo = Wait.For(() => snaps.FirstOrDefault(s => s.HaveState));
-        Assert.Equal(SimKind.Demo, demo.Sim);
+        Wait.Until(() => (demo = snaps.FirstOrDefault(s => s.HaveState)) != null);
+        Assert.Equal(SimKind.Demo, demo!.Sim);
         Assert.Null(demo.Detail);
     }
 }

@@ -53,14 +53,13 @@ public sealed class FakeDevice : IDisposable
 
 public static class Wait
 {
-    public static T For<T>(Func<T?> probe, double seconds = 5) where T : class
+    public static void Until(Func<bool> condition, double seconds = 5)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < end)
+        while (!condition())
         {
-            if (probe() is { } v) return v;
+            if (DateTime.UtcNow > end) throw new TimeoutException("condition not met in " + seconds + " s");
             Thread.Sleep(50);
         }
-        throw new TimeoutException("condition not met in " + seconds + " s");
     }
 }

@@ -113,9 +113,13 @@ public sealed class XPlaneSource : ISimSource
 
             try
             {
-                var r = await _udp!.ReceiveAsync(ct).ConfigureAwait(false);
+                // wait a second at most, so a quiet stream is re-subscribed above
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                wait.CancelAfter(TimeSpan.FromSeconds(1));
+                var r = await _udp!.ReceiveAsync(wait.Token).ConfigureAwait(false);
                 if (Ingest(r.Buffer)) { _lastData = DateTime.UtcNow; _announcedWait = false; lock (_lock) _lastError = null; }
             }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
             catch (OperationCanceledException) { break; }
             catch (ObjectDisposedException) { break; }
             catch (SocketException)
