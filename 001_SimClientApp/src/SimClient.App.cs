@@ -39,9 +39,12 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var window = new MainWindow();
-            // Set before the window becomes MainWindow, so it opens minimised rather than being
-            // minimised after showing.
+            // Set before the window becomes MainWindow, so on Windows it opens minimised rather
+            // than being minimised after showing. X11 maps a window normal whatever was set
+            // before, so there it is minimised again once open.
             if (Program.StartMinimised) window.WindowState = WindowState.Minimized;
+            if (Program.StartMinimised && !OperatingSystem.IsWindows())
+                window.Opened += (_, _) => { window.WindowState = WindowState.Normal; window.WindowState = WindowState.Minimized; };
             desktop.MainWindow = window;
             // Closing the window ends the app, and that close also runs MainWindow's Closing
             // handler, which saves settings and disposes the engine.
