@@ -62,7 +62,8 @@ public sealed class AppSettings
     // ---- Persistence ----------------------------------------------------
 
     public static string SettingsPath =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData,
+                                                      System.Environment.SpecialFolderOption.DoNotVerify),
                      "FlightKneeboard", "simclient.json");
 
     public static AppSettings Load()

@@ -5,8 +5,9 @@ namespace SimClient.Tests;
 [Collection("udp")]
 public class AppSettingsTests
 {
-    public AppSettingsTests(TempConfig config) =>
-        Assert.StartsWith(config.Dir, AppSettings.SettingsPath);
+    private readonly TempConfig _config;
+
+    public AppSettingsTests(TempConfig config) => _config = config;
 
     private static void Write(string json)
     {
@@ -15,16 +16,23 @@ public class AppSettingsTests
     }
 
     [Fact]
-    public void SavedSettingsComeBackAtTheNextLoad()
+    public void SavedSettingsComeBackAtTheNextLoadEvenInANewConfigFolder()
     {
-        var s = new AppSettings { ManualSourceKind = SimKind.XPlane, AttitudeHz = 7, PositionHz = 2.5, AlsoBroadcast = true };
-        s.Save();
-        var back = AppSettings.Load();
-        Assert.Equal(SimKind.XPlane, back.ManualSourceKind);
-        Assert.Equal(7, back.AttitudeHz);
-        Assert.Equal(2.5, back.PositionHz);
-        Assert.True(back.AlsoBroadcast);
-        Assert.Equal(SimKind.XPlane, back.ToFeedSettings().ManualSource);
+        var fresh = Path.Combine(_config.Dir, "not-yet-made");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", fresh);
+        try
+        {
+            var s = new AppSettings { ManualSourceKind = SimKind.XPlane, AttitudeHz = 7, PositionHz = 2.5, AlsoBroadcast = true };
+            s.Save();
+            Assert.True(File.Exists(Path.Combine(fresh, "FlightKneeboard", "simclient.json")));
+            var back = AppSettings.Load();
+            Assert.Equal(SimKind.XPlane, back.ManualSourceKind);
+            Assert.Equal(7, back.AttitudeHz);
+            Assert.Equal(2.5, back.PositionHz);
+            Assert.True(back.AlsoBroadcast);
+            Assert.Equal(SimKind.XPlane, back.ToFeedSettings().ManualSource);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config.Dir); }
     }
 
     [Fact]
