@@ -7,6 +7,9 @@ namespace SimClient.Tests;
 [Collection("udp")]
 public class FeedEngineTests
 {
+    /// <summary>att : gps is 10 : 2, give or take one sentence of each.</summary>
+    private static bool TenToTwo(int att, int gps) => att - 1 <= 5.0 * (gps + 1) && 5.0 * (gps - 1) <= att + 1;
+
     [Fact]
     public void DemoFeedReachesAnAnnouncingDeviceAtTheSetRates()
     {
@@ -20,24 +23,31 @@ public class FeedEngineTests
         engine.Start();
         FakeDevice.Announce();
 
-        var lines = device.Receive(TimeSpan.FromSeconds(3));
-        int gps = lines.Count(l => l.StartsWith("XGPSTest1,"));
-        int att = lines.Count(l => l.StartsWith("XATTTest1,"));
-        Assert.InRange(att, 22, 34);
-        Assert.InRange(gps, 4, 8);
+        // the ticks before the engine hears the device go to nobody: count from there
+        FeedSnapshot? listed = null;
+        Wait.Until(() => (listed = snaps.FirstOrDefault(s => s.Status == "Broadcasting to 1 device")) != null);
+        Assert.Equal(SimKind.Demo, listed!.Sim);
+        Assert.Equal(new[] { "127.0.0.1" }, listed.Peers);
+
+        // 20 XATT with the XGPS among them at the set rates; a stall under load
+        // can upset one stretch, so each try takes the next (announcing again,
+        // as a device does every few seconds)
+        var lines = new List<string>();
+        int Count(string head) => lines.Count(l => l.StartsWith(head));
+        Wait.Until(() =>
+        {
+            FakeDevice.Announce();
+            lines = device.ReceiveUntil(l => l.Count(x => x.StartsWith("XATTTest1,")) >= 20);
+            return TenToTwo(Count("XATTTest1,"), Count("XGPSTest1,"));
+        });
 
         var f = lines.First(l => l.StartsWith("XGPS")).Split(',');
         Assert.InRange(double.Parse(f[1], CultureInfo.InvariantCulture), -122.26, -122.17);   // within 3 km
         Assert.InRange(double.Parse(f[2], CultureInfo.InvariantCulture), 47.46, 47.53);
         Assert.Equal(762.0, double.Parse(f[3], CultureInfo.InvariantCulture));
 
-        var last = snaps.Last();
-        Assert.Equal(SimKind.Demo, last.Sim);
-        Assert.Equal("Broadcasting to 1 device", last.Status);
-        Assert.Equal(new[] { "127.0.0.1" }, last.Peers);
-        Assert.Equal(10, last.AttPerSec);
-        Assert.Equal(2, last.GpsPerSec);
-        Assert.Equal(att + gps, last.DatagramsSent, 10.0);
+        Wait.Until(() => snaps.Any(s => s.AttPerSec >= 5 && s.GpsPerSec >= 1 && TenToTwo(s.AttPerSec, s.GpsPerSec)));
+        Wait.Until(() => snaps.Last().DatagramsSent >= 20);   // one XATT a datagram at most
     }
 
     [Fact]

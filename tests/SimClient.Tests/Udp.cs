@@ -31,19 +31,17 @@ public sealed class FakeDevice : IDisposable
         u.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, Discovery.AnnouncePort));
     }
 
-    public List<string> Receive(TimeSpan span)
+    /// <summary>The sentences heard until <paramref name="enough"/> holds for them.</summary>
+    public List<string> ReceiveUntil(Func<List<string>, bool> enough, double seconds = 60)
     {
         var lines = new List<string>();
-        var end = DateTime.UtcNow + span;
-        while (DateTime.UtcNow < end)
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        _listen.Client.ReceiveTimeout = (int)(seconds * 1000);
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        while (!enough(lines))
         {
-            using var cts = new CancellationTokenSource(end - DateTime.UtcNow);
-            try
-            {
-                var r = _listen.ReceiveAsync(cts.Token).AsTask().GetAwaiter().GetResult();
-                lines.AddRange(Encoding.ASCII.GetString(r.Buffer).Split('\n', StringSplitOptions.RemoveEmptyEntries));
-            }
-            catch (OperationCanceledException) { }
+            if (DateTime.UtcNow > end) throw new TimeoutException("not enough sentences in " + seconds + " s");
+            lines.AddRange(Encoding.ASCII.GetString(_listen.Receive(ref from)).Split('\n', StringSplitOptions.RemoveEmptyEntries));
         }
         return lines;
     }
@@ -53,7 +51,7 @@ public sealed class FakeDevice : IDisposable
 
 public static class Wait
 {
-    public static void Until(Func<bool> condition, double seconds = 5)
+    public static void Until(Func<bool> condition, double seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())

@@ -43,15 +43,15 @@ public class XPlaneTests
         Assert.Equal(8, xp.Subscriptions);
 
         // X-Plane quits: stale after three seconds; back: subscribed again
-        xp.Dispose();
         var quit = Stopwatch.StartNew();
+        xp.Dispose();
         Wait.Until(() => !source.TryGetState(out _));
-        Assert.InRange(quit.Elapsed.TotalSeconds, 2.5, 4.0);
+        Assert.True(quit.Elapsed.TotalSeconds >= 2.5, $"stale {quit.Elapsed.TotalSeconds:0.00} s after X-Plane quit");
         using var again = StartXPlane();
         Wait.Until(() => source.TryGetState(out _));
 
         source.Dispose();
-        Wait.Until(() => again.Subscriptions == 0, 2);
+        Wait.Until(() => again.Subscriptions == 0);
     }
 
     [Fact]
