@@ -74,6 +74,9 @@ public sealed class RrefServer : IDisposable
 
     public int Subscriptions { get { lock (_subs) return _subs.Values.Sum(s => s.Count); } }
 
+    /// <summary>When the last packet went out.</summary>
+    public DateTime LastSent { get; private set; }
+
     public void Start()
     {
         _receive = Task.Run(() => ReceiveAsync(_cts.Token));
@@ -137,6 +140,7 @@ public sealed class RrefServer : IDisposable
                 try { _udp.Send(data, data.Length, to); }
                 catch (SocketException) { }
             }
+            if (packets.Count > 0) LastSent = DateTime.UtcNow;
             try { await Task.Delay(5, ct); }
             catch (OperationCanceledException) { return; }
         }

@@ -42,11 +42,11 @@ public class XPlaneTests
         Assert.True(source.IsConnected);
         Assert.Equal(8, xp.Subscriptions);
 
-        // X-Plane quits: stale after three seconds; back: subscribed again
-        var quit = Stopwatch.StartNew();
+        // X-Plane quits: stale three seconds after its last packet; back: subscribed again
         xp.Dispose();
         Wait.Until(() => !source.TryGetState(out _));
-        Assert.True(quit.Elapsed.TotalSeconds >= 2.5, $"stale {quit.Elapsed.TotalSeconds:0.00} s after X-Plane quit");
+        var quiet = (DateTime.UtcNow - xp.LastSent).TotalSeconds;
+        Assert.True(quiet >= 2.5, $"stale {quiet:0.00} s after X-Plane's last packet");
         using var again = StartXPlane();
         Wait.Until(() => source.TryGetState(out _));
 
