@@ -127,7 +127,7 @@ public sealed class FeedEngine : IDisposable
         IsRunning = false;
         _cts?.Cancel();
         bool loopExited = false;
-        try { loopExited = _loop?.Wait(TimeSpan.FromSeconds(3)) ?? true; } catch { }
+        try { loopExited = _loop?.Wait(TimeSpan.FromSeconds(3)) ?? true; } catch { loopExited = true; } // faulted: exited too
         DisposeSource();
 
         // The shared Discovery/Sender must NOT be disposed while RunAsync might
@@ -138,6 +138,11 @@ public sealed class FeedEngine : IDisposable
             _sender?.Dispose(); _sender = null;
             _discovery?.Dispose(); _discovery = null;
             _cts?.Dispose(); _cts = null;
+        }
+        else
+        {
+            var (sender, discovery, cts) = (_sender, _discovery, _cts);
+            _loop?.ContinueWith(_ => { sender?.Dispose(); discovery?.Dispose(); cts?.Dispose(); });
         }
         _loop = null;
         _activeKind = SimKind.None;

@@ -75,7 +75,7 @@ public sealed class XPlaneSource : ISimSource
             foreach (var a in Dns.GetHostAddresses(host))
                 if (a.AddressFamily == AddressFamily.InterNetwork) return a;
         }
-        catch (SocketException) { }
+        catch (SocketException ex) { throw new SocketException((int)ex.SocketErrorCode, $"{host}: {ex.Message}"); }
         return IPAddress.Loopback;
     }
 
