@@ -87,7 +87,7 @@ internal class Program
         Console.WriteLine("Flight Kneeboard — Sim Client");
         Console.WriteLine("  source     " + (settings.ManualSource?.ToString() ?? "auto-detect"));
         Console.WriteLine($"  attitude   {settings.AttitudeHz:0.#} Hz     position {settings.PositionHz:0.#} Hz");
-        Console.WriteLine($"  discovery  UDP {63093} → unicast UDP {49002}"
+        Console.WriteLine($"  discovery  UDP {Discovery.AnnouncePort} → unicast UDP {Sender.FeedPort}"
             + (settings.AlsoBroadcast ? "  (+ broadcast)" : ""));
         Console.WriteLine();
 
