@@ -182,10 +182,10 @@ public class MainWindow : Window
 
     private Control Header()
     {
-        var grid = new StackPanel { Spacing = 2 };
-        grid.Children.Add(new TextBlock { Text = "Flight Kneeboard", Foreground = Text, FontSize = 20, FontWeight = FontWeight.Bold });
-        grid.Children.Add(new TextBlock { Text = "Sim Client", Foreground = Muted, FontSize = 12, LetterSpacing = 2 });
-        return grid;
+        var header = new StackPanel { Spacing = 2 };
+        header.Children.Add(new TextBlock { Text = "Flight Kneeboard", Foreground = Text, FontSize = 20, FontWeight = FontWeight.Bold });
+        header.Children.Add(new TextBlock { Text = "Sim Client", Foreground = Muted, FontSize = 12, LetterSpacing = 2 });
+        return header;
     }
 
     private Control StatusCard()
@@ -244,14 +244,14 @@ public class MainWindow : Window
         value.TextAlignment = Avalonia.Media.TextAlignment.Right;
         value.TextWrapping = TextWrapping.Wrap;
 
-        var grid = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
+        var row = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
         var l = new TextBlock { Text = label, Foreground = Muted, FontSize = 10, LetterSpacing = 1, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(l, Dock.Left);
-        grid.Children.Add(l);
+        row.Children.Add(l);
         // Added last so it takes the space DockPanel leaves after the left-docked label, with its
         // text right-aligned.
-        grid.Children.Add(value);
-        return grid;
+        row.Children.Add(value);
+        return row;
     }
 
     private static Control Divider() => new Border { Height = 1, Background = Line };

@@ -158,7 +158,7 @@ public sealed class FeedEngine : IDisposable
         double nextAtt = 0, nextGps = 0, nextUi = 0, nextDetect = 0;
         int attCount = 0, gpsCount = 0, attPerSec = 0, gpsPerSec = 0;
         double windowStart = 0;
-        var hex = new List<string>(2);
+        var lines = new List<string>(2);
 
         while (!ct.IsCancellationRequested)
         {
@@ -189,12 +189,12 @@ public sealed class FeedEngine : IDisposable
 
             if (haveState && _sender != null)
             {
-                hex.Clear();
+                lines.Clear();
                 if (now >= nextAtt)
                 {
                     // Slip by whole intervals only.
                     nextAtt += attStep;
-                    hex.Add(Sentences.XAtt(settings.Name, state));
+                    lines.Add(Sentences.XAtt(settings.Name, state));
                     attCount++;
                 }
                 if (now >= nextGps)
@@ -202,12 +202,12 @@ public sealed class FeedEngine : IDisposable
                     nextGps += gpsStep;
                     if (!Sentences.IsIgnorableFix(state))
                     {
-                        hex.Add(Sentences.XGps(settings.Name, state));
+                        lines.Add(Sentences.XGps(settings.Name, state));
                         gpsCount++;
                     }
                 }
-                if (hex.Count > 0)
-                    _sender.Send(string.Join("\n", hex) + "\n");
+                if (lines.Count > 0)
+                    _sender.Send(string.Join("\n", lines) + "\n");
             }
 
             // 1 Hz rolling counter window for the display.
