@@ -152,7 +152,7 @@ public sealed class XPlaneSource : ISimSource
     private bool Ingest(byte[] buf)
     {
         if (buf.Length < 13) return false;
-        if (buf[0] != (byte)'R' || buf[1] != (byte)'R' || buf[2] != (byte)'E' || buf[3] != (byte)'F') return false;
+        if (buf[0] != 'R' || buf[1] != 'R' || buf[2] != 'E' || buf[3] != 'F') return false;
         var n = (buf.Length - 5) / 8;
         if (n == 0) return false;
 
