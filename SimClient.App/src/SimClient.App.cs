@@ -58,11 +58,11 @@ public class App : Application
                 {
                     // After the wait, the capture shows whatever status and telemetry the engine
                     // has pushed in the first four seconds.
-                    await System.Threading.Tasks.Task.Delay(4000);
+                    await Task.Delay(4000);
                     // A failed capture is written to stderr, but the app still shuts down below,
                     // so a screenshot run never stays open.
                     try { window.CaptureTo(shot); }
-                    catch (System.Exception ex) { System.Console.Error.WriteLine($"capture failed: {ex}"); }
+                    catch (Exception ex) { Console.Error.WriteLine($"capture failed: {ex}"); }
                     desktop.Shutdown();
                 };
             }
@@ -241,7 +241,7 @@ public class MainWindow : Window
         value.FontFamily = Mono;
         value.Text = "—";
         value.HorizontalAlignment = HorizontalAlignment.Right;
-        value.TextAlignment = Avalonia.Media.TextAlignment.Right;
+        value.TextAlignment = TextAlignment.Right;
         value.TextWrapping = TextWrapping.Wrap;
 
         var row = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
@@ -403,16 +403,16 @@ public class MainWindow : Window
     {
         // Measure and Arrange use the window's Width and Height, so a capture taken while
         // minimised still lays out at full size, 480×720 by default.
-        var size = new Avalonia.Size(Width, Height);
+        var size = new Size(Width, Height);
         var content = (Content as Control)!;
         content.Measure(size);
-        content.Arrange(new Avalonia.Rect(0, 0, Width, Height));
+        content.Arrange(new Rect(0, 0, Width, Height));
 
         // At 96 DPI one pixel equals one layout unit. The cast truncates fractional sizes, so
         // 480.7 becomes 480 pixels.
-        var bitmap = new RenderTargetBitmap(new PixelSize((int)Width, (int)Height), new Avalonia.Vector(96, 96));
+        var bitmap = new RenderTargetBitmap(new PixelSize((int)Width, (int)Height), new Vector(96, 96));
         bitmap.Render(content);
-        using var stream = System.IO.File.Create(path);
+        using var stream = File.Create(path);
         bitmap.Save(stream);
     }
 

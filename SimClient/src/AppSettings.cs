@@ -62,8 +62,8 @@ public sealed class AppSettings
     // ---- Persistence ----------------------------------------------------
 
     public static string SettingsPath =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData,
-                                                      System.Environment.SpecialFolderOption.DoNotVerify),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                                               Environment.SpecialFolderOption.DoNotVerify),
                      "FlightKneeboard", "simclient.json");
 
     public static AppSettings Load()
@@ -76,7 +76,7 @@ public sealed class AppSettings
                 if (loaded != null) return loaded.Sanitised();
             }
         }
-        catch (System.Exception) { /* corrupt file — start fresh */ }
+        catch (Exception) { /* corrupt file — start fresh */ }
         return new AppSettings();
     }
 
@@ -89,13 +89,13 @@ public sealed class AppSettings
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json));
             File.Move(tmp, SettingsPath, overwrite: true);
         }
-        catch (System.Exception) { /* read-only home dir: run without persistence */ }
+        catch (Exception) { /* read-only home dir: run without persistence */ }
     }
 
     private AppSettings Sanitised()
     {
-        AttitudeHz = System.Math.Clamp(AttitudeHz, 1.0, 25.0);
-        PositionHz = System.Math.Clamp(PositionHz, 0.5, 25.0);
+        AttitudeHz = Math.Clamp(AttitudeHz, 1.0, 25.0);
+        PositionHz = Math.Clamp(PositionHz, 0.5, 25.0);
         // GDL90 strings are ASCII-consumed: a corrupt settings file must not
         // smuggle separators into the beacon.
         if (string.IsNullOrWhiteSpace(XPlaneHost)) XPlaneHost = "127.0.0.1";
